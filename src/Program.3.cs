@@ -81,7 +81,7 @@ namespace RalneMex {
                 if (Inbox == null)
                 {
                     Inbox = new AxInbox(Account);
-                    Inbox.sendMessage = sendMessage;
+                    Inbox.sendMessage = SendMessageText;
                     Inbox.rabbitAccountBOT = RabbitAccountBOT;
                 }
 
@@ -236,7 +236,7 @@ namespace RalneMex {
                 });
 
                 step = 8;
-                client.MessageReceived.Subscribe(msg => Program.PesanMasukSeller(msg, Program.Account));
+                client.MessageReceived.Subscribe(msg => Program.PesanMasuk(msg, Program.Account));
 
                 step = 9;
                 try

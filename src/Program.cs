@@ -1,6 +1,6 @@
 using BlibliSellerData;
 using ChatManagerShared;
-using ChatManagerShared.ChatM;
+using static ChatManagerShared.ChatM;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Serilog;
@@ -62,7 +62,7 @@ namespace RalneMex
                 {
                     IsExpired = true;
 
-                    var status = new ObsalinAgent();
+                    var status = new NoboxAgent();
                     status.IsReady = true;
                     status.IsExpired = true;
 
@@ -78,7 +78,7 @@ namespace RalneMex
                 {
                     IsConnected = true;
 
-                    var status = new ObsalinAgent();
+                    var status = new NoboxAgent();
                     status.IsReady = true;
                     status.IsExpired = false;
 

@@ -1,0 +1,99 @@
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace RalneMex.Tests
+{
+    /// <summary>
+    /// Start, and the chat's messages reaching the CRM (jobs 1 to 3).
+    /// </summary>
+    public class ChatTests
+    {
+        static object Text(string body) => new { type = "TEXT", text = new { body } };
+
+        [Fact]
+        public void StartReportsReady()
+        {
+            using var agent = new Agent("1");
+
+            Assert.True((bool)agent.Ready["IsReady"]);
+            Assert.False((bool)agent.Ready["IsExpired"]);
+        }
+
+        [Fact]
+        public void CustomerMessagesReachCrmOnce()
+        {
+            using var agent = new Agent("1");
+
+            Agent.Post("stub/buyer/S100/B2", Text("halo kak"));
+            var first = agent.Next("contact");
+            Assert.Equal("B2", (string)first["From"]);
+            Assert.Equal("halo kak", (string)first["Message"]["d"]["text"]["body"]);
+
+            Agent.Post("stub/buyer/S100/B2", Text("masih ada?"));
+            Assert.Equal("masih ada?", (string)agent.Next("contact")["Message"]["d"]["text"]["body"]);
+
+            Agent.Post("stub/buyer/S100/B2", new { type = "IMAGE", image = new { imagePath = "https://localhost:5443/img/foto.jpg" } });
+            Assert.Equal("https://localhost:5443/img/foto.jpg", (string)agent.Next("contact")["Message"]["d"]["image"]["imagePath"]);
+
+            Agent.Post("stub/buyer/S100/B2", new { type = "STICKER", stickerPath = "https://localhost:5443/img/stiker.png" });
+            Assert.Equal("https://localhost:5443/img/stiker.png", (string)agent.Next("contact")["Message"]["d"]["stickerPath"]);
+
+            Assert.Null(agent.Next("contact", seconds: 2));
+        }
+
+        [Fact]
+        public void StoreMessageReachesCrmWithoutAgent()
+        {
+            using var agent = new Agent("1");
+            Agent.Post("stub/buyer/S100/B3", Text("halo"));
+            Assert.NotNull(agent.Next("contact"));
+
+            Agent.Post("stub/store/S100/B3", Text("iya kak"));
+            var store = agent.Next("account");
+
+            Assert.Equal("B3", (string)store["To"]);
+            Assert.Equal("iya kak", (string)store["Message"]["d"]["text"]["body"]);
+            Assert.Equal("0", (string)store["IdAgent"]);
+            Assert.Equal(0, (long)store["IdPesan"]);
+            Assert.False((bool)store["dariCRM"]);
+        }
+
+        [Fact]
+        public void ProductCarriesItsDetails()
+        {
+            using var agent = new Agent("1");
+            Agent.Post("stub/buyer/S100/B4", Text("halo"));
+            Assert.NotNull(agent.Next("contact"));
+
+            Agent.Post("stub/buyer/S100/B4", new { type = "PRODUCT", products = new Dictionary<string, string> { ["0"] = "P1||SKU-1" } });
+            var msg = agent.Next("contact");
+            var produk = JObject.Parse((string)msg["Content"]);
+
+            Assert.Equal("P1_SKU-1", (string)msg["RefId"]);
+            Assert.Equal("P1", (string)produk["Id"]);
+            Assert.Equal("Kaos Polos", (string)produk["Name"]);
+            Assert.Equal("75000", (string)produk["Price"]);
+            Assert.Equal("12", (string)produk["Stock"]);
+            Assert.Equal("https://localhost:5443/img/kaos-1.jpg", (string)produk["Image"]);
+        }
+
+        [Fact]
+        public void OrderCarriesInvoiceSummary()
+        {
+            using var agent = new Agent("1");
+            Agent.Post("stub/buyer/S100/B5", Text("halo"));
+            Assert.NotNull(agent.Next("contact"));
+
+            Agent.Post("stub/buyer/S100/B5", new { type = "ORDER", orders = new Dictionary<string, object> { ["0"] = new { orderId = "O1" } } });
+            var msg = agent.Next("contact");
+            var order = JObject.Parse((string)msg["Content"]);
+
+            Assert.Equal("O1", (string)msg["RefId"]);
+            Assert.Equal("Kaos Polos & 2 +", (string)order["nama_produk"]);
+            Assert.Equal(3, JArray.Parse((string)order["items"]).Count);
+            Assert.Equal(6, (int)order["jumlah_produk"]);
+            Assert.Equal("10000", (string)order["diskon"]);
+            Assert.Equal("canceled", (string)order["status_order"]);
+        }
+    }
+}

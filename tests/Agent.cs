@@ -98,6 +98,14 @@ namespace RalneMex.Tests
             return false;
         }
 
+        /// <summary>
+        /// A buyer id of its own, so that a test finds its room empty however often it runs.
+        /// </summary>
+        public static string NewBuyer()
+        {
+            return "B" + Guid.NewGuid().ToString("N")[..8];
+        }
+
         public static JToken Post(string path, object body = null)
         {
             var res = http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body ?? new { }), Encoding.UTF8, "application/json")).Result;

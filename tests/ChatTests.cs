@@ -23,19 +23,20 @@ namespace RalneMex.Tests
         public void CustomerMessagesReachCrmOnce()
         {
             using var agent = new Agent("1");
+            var buyer = Agent.NewBuyer();
 
-            Agent.Post("stub/buyer/S100/B2", Text("halo kak"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo kak"));
             var first = agent.Next("contact");
-            Assert.Equal("B2", (string)first["From"]);
+            Assert.Equal(buyer, (string)first["From"]);
             Assert.Equal("halo kak", (string)first["Message"]["d"]["text"]["body"]);
 
-            Agent.Post("stub/buyer/S100/B2", Text("masih ada?"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Text("masih ada?"));
             Assert.Equal("masih ada?", (string)agent.Next("contact")["Message"]["d"]["text"]["body"]);
 
-            Agent.Post("stub/buyer/S100/B2", new { type = "IMAGE", image = new { imagePath = "https://localhost:5443/img/foto.jpg" } });
+            Agent.Post($"stub/buyer/S100/{buyer}", new { type = "IMAGE", image = new { imagePath = "https://localhost:5443/img/foto.jpg" } });
             Assert.Equal("https://localhost:5443/img/foto.jpg", (string)agent.Next("contact")["Message"]["d"]["image"]["imagePath"]);
 
-            Agent.Post("stub/buyer/S100/B2", new { type = "STICKER", stickerPath = "https://localhost:5443/img/stiker.png" });
+            Agent.Post($"stub/buyer/S100/{buyer}", new { type = "STICKER", stickerPath = "https://localhost:5443/img/stiker.png" });
             Assert.Equal("https://localhost:5443/img/stiker.png", (string)agent.Next("contact")["Message"]["d"]["stickerPath"]);
 
             Assert.Null(agent.Next("contact", seconds: 2));
@@ -45,13 +46,14 @@ namespace RalneMex.Tests
         public void StoreMessageReachesCrmWithoutAgent()
         {
             using var agent = new Agent("1");
-            Agent.Post("stub/buyer/S100/B3", Text("halo"));
+            var buyer = Agent.NewBuyer();
+            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
-            Agent.Post("stub/store/S100/B3", Text("iya kak"));
+            Agent.Post($"stub/store/S100/{buyer}", Text("iya kak"));
             var store = agent.Next("account");
 
-            Assert.Equal("B3", (string)store["To"]);
+            Assert.Equal(buyer, (string)store["To"]);
             Assert.Equal("iya kak", (string)store["Message"]["d"]["text"]["body"]);
             Assert.Equal("0", (string)store["IdAgent"]);
             Assert.Equal(0, (long)store["IdPesan"]);
@@ -62,10 +64,11 @@ namespace RalneMex.Tests
         public void ProductCarriesItsDetails()
         {
             using var agent = new Agent("1");
-            Agent.Post("stub/buyer/S100/B4", Text("halo"));
+            var buyer = Agent.NewBuyer();
+            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
-            Agent.Post("stub/buyer/S100/B4", new { type = "PRODUCT", products = new Dictionary<string, string> { ["0"] = "P1||SKU-1" } });
+            Agent.Post($"stub/buyer/S100/{buyer}", new { type = "PRODUCT", products = new Dictionary<string, string> { ["0"] = "P1||SKU-1" } });
             var msg = agent.Next("contact");
             var produk = JObject.Parse((string)msg["Content"]);
 
@@ -81,10 +84,11 @@ namespace RalneMex.Tests
         public void OrderCarriesInvoiceSummary()
         {
             using var agent = new Agent("1");
-            Agent.Post("stub/buyer/S100/B5", Text("halo"));
+            var buyer = Agent.NewBuyer();
+            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
-            Agent.Post("stub/buyer/S100/B5", new { type = "ORDER", orders = new Dictionary<string, object> { ["0"] = new { orderId = "O1" } } });
+            Agent.Post($"stub/buyer/S100/{buyer}", new { type = "ORDER", orders = new Dictionary<string, object> { ["0"] = new { orderId = "O1" } } });
             var msg = agent.Next("contact");
             var order = JObject.Parse((string)msg["Content"]);
 

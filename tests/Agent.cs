@@ -110,7 +110,8 @@ namespace RalneMex.Tests
         {
             var res = http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body ?? new { }), Encoding.UTF8, "application/json")).Result;
             res.EnsureSuccessStatusCode();
-            return JToken.Parse(res.Content.ReadAsStringAsync().Result);
+            var text = res.Content.ReadAsStringAsync().Result;
+            return text == "" ? null : JToken.Parse(text);
         }
 
         public static JArray Room(string store, string buyer)

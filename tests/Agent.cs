@@ -22,10 +22,15 @@ namespace RalneMex.Tests
         readonly Process process;
         readonly StringBuilder output = new StringBuilder();
 
+        public IModel Channel => channel;
         public string AccountId { get; }
         public JObject Ready { get; }
 
-        public Agent(string accountId, bool waitReady = true)
+        /// <summary>
+        /// With run false, only the queues are made ready, for a test that runs the agent's code
+        /// in its own process.
+        /// </summary>
+        public Agent(string accountId, bool waitReady = true, bool run = true)
         {
             AccountId = accountId;
             connection = new ConnectionFactory { HostName = "localhost" }.CreateConnection();
@@ -35,6 +40,7 @@ namespace RalneMex.Tests
             channel.QueueDeclare("blibliseller." + accountId, true, false, false);
             channel.QueuePurge("blibliseller." + accountId);
 
+            if (!run) return;
             process = Process.Start(new ProcessStartInfo("dotnet", $"RalneMex.dll {accountId}")
             {
                 WorkingDirectory = AppContext.BaseDirectory,
@@ -142,8 +148,8 @@ namespace RalneMex.Tests
 
         public void Dispose()
         {
-            process.Kill(true);
-            process.WaitForExit();
+            process?.Kill(true);
+            process?.WaitForExit();
             channel.Dispose();
             connection.Dispose();
         }

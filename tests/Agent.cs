@@ -112,6 +112,11 @@ namespace RalneMex.Tests
             return "B" + Guid.NewGuid().ToString("N")[..8];
         }
 
+        public static object Text(string body)
+        {
+            return new { type = "TEXT", text = new { body } };
+        }
+
         public static JToken Post(string path, object body = null)
         {
             var res = http.PostAsync(path, new StringContent(JsonConvert.SerializeObject(body ?? new { }), Encoding.UTF8, "application/json")).Result;

@@ -8,15 +8,13 @@ namespace RalneMex.Tests
     /// </summary>
     public class BotTests
     {
-        static object Text(string body) => new { type = "TEXT", text = new { body } };
-
         [Fact]
         public void BotAnswersCustomerText()
         {
             using var agent = new Agent("2");
             var buyer = Agent.NewBuyer();
 
-            Agent.Post($"stub/buyer/S200/{buyer}", Text("ada stok?"));
+            Agent.Post($"stub/buyer/S200/{buyer}", Agent.Text("ada stok?"));
             var bot = agent.Next("bot");
 
             Assert.Equal(buyer, (string)bot["To"]);
@@ -35,7 +33,7 @@ namespace RalneMex.Tests
             account["BotActive"] = 0;
             agent.Input(account);
             Assert.True(agent.WaitOutput("Successfully deactivated bot"));
-            Agent.Post($"stub/buyer/S200/{buyer}", Text("halo"));
+            Agent.Post($"stub/buyer/S200/{buyer}", Agent.Text("halo"));
             Assert.NotNull(agent.Next("contact"));
             Assert.Null(agent.Next("bot", seconds: 3));
 
@@ -43,14 +41,14 @@ namespace RalneMex.Tests
             account["BotPassword"] = "salah";
             agent.Input(account);
             Assert.True(agent.WaitOutput("Bot Toko login failed"));
-            Agent.Post($"stub/buyer/S200/{buyer}", Text("halo lagi"));
+            Agent.Post($"stub/buyer/S200/{buyer}", Agent.Text("halo lagi"));
             Assert.NotNull(agent.Next("contact"));
             Assert.Null(agent.Next("bot", seconds: 3));
 
             account["BotPassword"] = "rahasia";
             agent.Input(account);
             Assert.True(agent.WaitOutput("Bot Toko ready", 2));
-            Agent.Post($"stub/buyer/S200/{buyer}", Text("masih ada?"));
+            Agent.Post($"stub/buyer/S200/{buyer}", Agent.Text("masih ada?"));
             Assert.Contains("masih ada?", (string)agent.Next("bot")["Text"]);
         }
     }

@@ -8,8 +8,6 @@ namespace RalneMex.Tests
     /// </summary>
     public class ChatTests
     {
-        static object Text(string body) => new { type = "TEXT", text = new { body } };
-
         [Fact]
         public void StartReportsReady()
         {
@@ -25,12 +23,12 @@ namespace RalneMex.Tests
             using var agent = new Agent("1");
             var buyer = Agent.NewBuyer();
 
-            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo kak"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Agent.Text("halo kak"));
             var first = agent.Next("contact");
             Assert.Equal(buyer, (string)first["From"]);
             Assert.Equal("halo kak", (string)first["Message"]["d"]["text"]["body"]);
 
-            Agent.Post($"stub/buyer/S100/{buyer}", Text("masih ada?"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Agent.Text("masih ada?"));
             Assert.Equal("masih ada?", (string)agent.Next("contact")["Message"]["d"]["text"]["body"]);
 
             Agent.Post($"stub/buyer/S100/{buyer}", new { type = "IMAGE", image = new { imagePath = "https://localhost:5443/img/foto.jpg" } });
@@ -47,10 +45,10 @@ namespace RalneMex.Tests
         {
             using var agent = new Agent("1");
             var buyer = Agent.NewBuyer();
-            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Agent.Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
-            Agent.Post($"stub/store/S100/{buyer}", Text("iya kak"));
+            Agent.Post($"stub/store/S100/{buyer}", Agent.Text("iya kak"));
             var store = agent.Next("account");
 
             Assert.Equal(buyer, (string)store["To"]);
@@ -65,7 +63,7 @@ namespace RalneMex.Tests
         {
             using var agent = new Agent("1");
             var buyer = Agent.NewBuyer();
-            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Agent.Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
             Agent.Post($"stub/buyer/S100/{buyer}", new { type = "PRODUCT", products = new Dictionary<string, string> { ["0"] = "P1||SKU-1" } });
@@ -85,7 +83,7 @@ namespace RalneMex.Tests
         {
             using var agent = new Agent("1");
             var buyer = Agent.NewBuyer();
-            Agent.Post($"stub/buyer/S100/{buyer}", Text("halo"));
+            Agent.Post($"stub/buyer/S100/{buyer}", Agent.Text("halo"));
             Assert.NotNull(agent.Next("contact"));
 
             Agent.Post($"stub/buyer/S100/{buyer}", new { type = "ORDER", orders = new Dictionary<string, object> { ["0"] = new { orderId = "O1" } } });

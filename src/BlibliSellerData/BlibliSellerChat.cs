@@ -76,10 +76,6 @@ namespace BlibliSellerData
     {
         [JsonProperty("0")]
         public BlibliSellerChatRoomsSessionOrderRecieve Nol { get; set; }
-        [JsonProperty("1")]
-        public BlibliSellerChatRoomsSessionOrderRecieve Satu { get; set; }
-        [JsonProperty("2")]
-        public BlibliSellerChatRoomsSessionOrderRecieve Dua { get; set; }
     }
 
     public class BlibliSellerChatRoomsSessionOrderRecieve

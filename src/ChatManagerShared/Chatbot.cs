@@ -41,17 +41,17 @@ namespace ChatManagerShared
                 if (!res.IsSuccessStatusCode)
                 {
                     rs.IsError = true;
-                    rs.ErrMsg = $"Bot {name} login failed: {(int)res.StatusCode} {body}";
+                    rs.ErrMsg = $"{name} login failed: {(int)res.StatusCode} {body}";
                     return rs;
                 }
 
                 token = JsonConvert.DeserializeObject<BotToken>(body).token;
-                rs.Output = $"Bot {name} ready";
+                rs.Output = $"{name} ready";
             }
             catch (Exception e)
             {
                 rs.IsError = true;
-                rs.ErrMsg = $"Bot {name} login failed: {e.Message}";
+                rs.ErrMsg = $"{name} login failed: {e.Message}";
             }
             return rs;
         }

@@ -179,8 +179,17 @@ namespace RalneMex {
                             }
                         });
 
-                        objSellerBlibliSeller = await GetSellerInfo(id_store);
-                        await Task.Run(() => LoginSeller(client));
+                        // The handler is async void, so a failure is logged here rather than
+                        // thrown on the thread pool, where it would end the process.
+                        try
+                        {
+                            objSellerBlibliSeller = await GetSellerInfo(id_store);
+                            await Task.Run(() => LoginSeller(client));
+                        }
+                        catch (Exception e)
+                        {
+                            Log.Error("Cant Login Seller {0}", e.Message);
+                        }
                     }
                 });
 

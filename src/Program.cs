@@ -139,7 +139,7 @@ namespace RalneMex
                     }
                     catch (Exception e)
                     {
-
+                        Serilog.Log.Error($"PesanMasuk Step {step} Message: {e.Message}");
                     }
                 }
 
@@ -271,7 +271,7 @@ namespace RalneMex
                                 var seller2OrBuyer = ipa[8];
                                 var pel = seller2OrBuyer.Split("_");
 
-                                if (pel.Length > 0)
+                                if (pel.Length > 1)
                                 {
                                     if (pel[1] != id_store)
                                     {
@@ -414,12 +414,11 @@ namespace RalneMex
                                                 var product_id = json_Product[0];
                                                 var sku_id = json_Product[1];
 
+                                                produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
 
-                                                // When the lookup returns null, produk keeps the
-                                                // previous slot's details, or an empty Produk on the
-                                                // first slot, and that is what gets sent with this
-                                                // slot's id.
+                                                // When the lookup returns null, an empty Produk is
+                                                // what gets sent with this slot's id.
                                                 if (info != null)
                                                 {
                                                     Produk produk2 = new Produk();
@@ -616,6 +615,7 @@ namespace RalneMex
                                                 var product_id = json_Product[0];
                                                 var sku_id = json_Product[1];
 
+                                                produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
 
                                                 if (info != null)
@@ -866,6 +866,7 @@ namespace RalneMex
 
                                                 var from = pesan.d.sender;
 
+                                                produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
 
                                                 if (info != null)
@@ -896,14 +897,17 @@ namespace RalneMex
 
                                                     if (!string.IsNullOrEmpty(msg))
                                                     {
-                                                        // This changes pesan itself. values is already a
-                                                        // separate array, so the loop still visits the
-                                                        // remaining slots. Later slots, though, go out with
-                                                        // type TEXT and products null in the product send
-                                                        // too.
+                                                        // This changes pesan itself for the TEXT send.
+                                                        // The products and type are put back and the body
+                                                        // cleared after it, so later slots still go out as
+                                                        // products and the text goes out once.
+                                                        var produkSlot = pesan.d.products;
                                                         pesan.d.products = null;
                                                         pesan.d.type = "TEXT";
                                                         await RabbitAccount(pesan, account, "", listChat.IdAgent, listChat.IdPesan, listChat.dariCRM, "", true);
+                                                        pesan.d.products = produkSlot;
+                                                        pesan.d.type = pesanTipe;
+                                                        pesan.d.text.body = null;
                                                     }
 
                                                     // The entry is removed inside the loop, so only the
@@ -920,9 +924,13 @@ namespace RalneMex
 
                                                     if (!string.IsNullOrEmpty(msg))
                                                     {
+                                                        var produkSlot = pesan.d.products;
                                                         pesan.d.products = null;
                                                         pesan.d.type = "TEXT";
                                                         await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
+                                                        pesan.d.products = produkSlot;
+                                                        pesan.d.type = pesanTipe;
+                                                        pesan.d.text.body = null;
                                                     }
                                                 }
 
@@ -1133,6 +1141,7 @@ namespace RalneMex
 
                                                 var from = pesan.d.sender;
 
+                                                produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
 
                                                 if (info != null)
@@ -1159,10 +1168,14 @@ namespace RalneMex
 
                                                     if (!string.IsNullOrEmpty(msg))
                                                     {
+                                                        var produkSlot = pesan.d.products;
                                                         pesan.d.products = null;
                                                         pesan.d.type = "TEXT";
 
                                                         await RabbitAccount(pesan, account, "", listChat.IdAgent, listChat.IdPesan, listChat.dariCRM, "", true);
+                                                        pesan.d.products = produkSlot;
+                                                        pesan.d.type = pesanTipe;
+                                                        pesan.d.text.body = null;
                                                     }
 
                                                     ListPsnRbt.Remove(listChat);
@@ -1175,10 +1188,14 @@ namespace RalneMex
 
                                                     if (!string.IsNullOrEmpty(msg))
                                                     {
+                                                        var produkSlot = pesan.d.products;
                                                         pesan.d.products = null;
                                                         pesan.d.type = "TEXT";
 
                                                         await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
+                                                        pesan.d.products = produkSlot;
+                                                        pesan.d.type = pesanTipe;
+                                                        pesan.d.text.body = null;
                                                     }
                                                 }
 

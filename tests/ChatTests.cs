@@ -18,6 +18,24 @@ namespace RalneMex.Tests
         }
 
         [Fact]
+        public void SellerInfoErrorIsLoggedNotFatal()
+        {
+            var settings = Path.Combine(AppContext.BaseDirectory, "settings.json");
+            var saved = File.ReadAllText(settings);
+            File.WriteAllText(settings, saved.Replace("5443/seller-api/", "5443/stub/room/"));
+            try
+            {
+                using var agent = new Agent("1", waitReady: false);
+
+                Assert.True(agent.WaitOutput("Cant Login Seller"));
+            }
+            finally
+            {
+                File.WriteAllText(settings, saved);
+            }
+        }
+
+        [Fact]
         public void CustomerMessagesReachCrmOnce()
         {
             using var agent = new Agent("1");
@@ -56,6 +74,11 @@ namespace RalneMex.Tests
             Assert.Equal("0", (string)store["IdAgent"]);
             Assert.Equal(0, (long)store["IdPesan"]);
             Assert.False((bool)store["dariCRM"]);
+
+            Agent.Post($"stub/store/S100/{buyer}", new { type = "PRODUCT", products = new Dictionary<string, string> { ["0"] = "P1||SKU-1", ["1"] = "P1||SKU-2" }, text = new { body = "cek ini kak" } });
+            var types = Enumerable.Range(0, 3).Select(i => (string)agent.Next("account")?["Message"]["d"]["type"]);
+            Assert.Equal(new[] { "PRODUCT", "TEXT", "PRODUCT" }, types);
+            Assert.Null(agent.Next("account", seconds: 2));
         }
 
         [Fact]

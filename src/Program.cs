@@ -871,7 +871,6 @@ namespace RalneMex
 
                                                 if (info != null)
                                                 {
-                                                    produk = new Produk();
                                                     produk.Id = product_id;
                                                     produk.Name = info?.Data?.Name;
                                                     produk.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;
@@ -1146,7 +1145,6 @@ namespace RalneMex
 
                                                 if (info != null)
                                                 {
-                                                    produk = new Produk();
                                                     produk.Id = product_id;
                                                     produk.Name = info?.Data?.Name;
                                                     produk.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;

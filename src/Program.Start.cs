@@ -59,7 +59,6 @@ namespace RalneMex {
                 }
 
                 step = 1;
-                var _loggerFactory = new Serilog.Extensions.Logging.SerilogLoggerFactory(Serilog.Log.Logger);
                 try
                 {
                     System.IO.File.WriteAllText($"{ChatM.PathSessions}ChatBlibliSellerCom-{Account.Id}.json", Newtonsoft.Json.JsonConvert.SerializeObject(Session));
@@ -223,8 +222,7 @@ namespace RalneMex {
                       }
                       else
                       {
-                        DateTime dateTime = lastEmail.AddHours(6.0);
-                        if (dateTime < DateTime.Now)
+                        if (lastEmail.AddHours(6.0) < DateTime.Now)
                         {
                           emailCount++;
                           lastEmail = DateTime.Now;

@@ -113,8 +113,6 @@ namespace RalneMex
                             // before the message is routed.
                             await BlibliSellerChatRooms(id);
 
-                            string messages = JsonConvert.SerializeObject(obj1.d.b);
-                            var obj2 = JsonConvert.DeserializeObject<dynamic>(messages);
                             // KontakIdPesanPertama is only set here and never cleared in this
                             // method, so the rewrite happens once per process. It applies to the
                             // first session event of this store. Example result:
@@ -131,8 +129,6 @@ namespace RalneMex
                             }
 
                             id = null;
-                            messages = null;
-                            obj2 = null;
                         }
 
                         split = null;
@@ -359,28 +355,24 @@ namespace RalneMex
                                     {
                                         step = 7;
 
-                                        var from = pesan.d.sender;
                                         var body = pesan.d.text.body;
 
                                         Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | Reply From Text With Text: {body}");
 
                                         await RabbitContact(pesan, account, "", "", true);
 
-                                        from = null;
                                         body = null;
                                     }
                                     else if (pesanTipe == "IMAGE")
                                     {
                                         step = 8;
 
-                                        var from = pesan.d.sender;
                                         var content = pesan.d.base64;
 
                                         Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | Reply From Text With Image: {content}");
 
                                         await RabbitContact(pesan, account, "", "", true);
 
-                                        from = null;
                                         content = null;
                                     }
                                     else if (pesanTipe == "PRODUCT")
@@ -421,22 +413,17 @@ namespace RalneMex
                                                 // what gets sent with this slot's id.
                                                 if (info != null)
                                                 {
-                                                    Produk produk2 = new Produk();
-                                                    produk2.Id = product_id;
-                                                    produk2.Name = info?.Data?.Name;
+                                                    produk.Id = product_id;
+                                                    produk.Name = info?.Data?.Name;
                                                     // Only the first image is kept. The Length test
                                                     // means an empty image array gives null instead of
                                                     // an index error.
-                                                    produk2.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;
-                                                    produk2.Url = info?.Data?.Url;
-                                                    produk2.Price = Convert.ToString(info?.Data?.Price?.Offered);
-                                                    produk2.Stock = info?.Data?.Stock.ToString();
-                                                    produk2.Notes = info?.Data?.UniqueSellingPoint;
-
-                                                    produk = produk2;
+                                                    produk.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;
+                                                    produk.Url = info?.Data?.Url;
+                                                    produk.Price = Convert.ToString(info?.Data?.Price?.Offered);
+                                                    produk.Stock = info?.Data?.Stock.ToString();
+                                                    produk.Notes = info?.Data?.UniqueSellingPoint;
                                                 }
-
-                                                var from = pesan.d.sender;
 
                                                 Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | Product: {info?.Data?.Name}");
 
@@ -448,7 +435,6 @@ namespace RalneMex
                                                 product_id = null;
                                                 sku_id = null;
                                                 info = null;
-                                                from = null;
                                             }
                                         }
 
@@ -461,20 +447,16 @@ namespace RalneMex
                                     {
                                         step = 12;
 
-                                        var from = pesan.d.sender;
                                         var sticker = pesan.d.stickerPath;
 
                                         Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | StickerPath: {sticker}");
 
                                         await RabbitContact(pesan, account, "", "", true);
 
-                                        from = null;
                                         sticker = null;
                                     }
                                     else if (pesanTipe == "ORDER")
                                     {
-                                        var from = pesan.d.sender;
-
                                         var orders = new Dictionary<string, string>();
                                         // Only the first order slot is read, so a message
                                         // referring to several orders forwards at most one
@@ -482,8 +464,6 @@ namespace RalneMex
                                         orders["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                         var values = orders.Values.ToArray();
-
-                                        Dictionary<string, object> kirimJson = new Dictionary<string, object>();
 
                                         foreach (var item in values)
                                         {
@@ -564,10 +544,8 @@ namespace RalneMex
                                             items = null;
                                         }
 
-                                        from = null;
                                         orders = null;
                                         values = null;
-                                        kirimJson = null;
                                     }
                                     else return;
                                 }
@@ -581,15 +559,12 @@ namespace RalneMex
                                     {
                                         step = 10;
 
-                                        var from = pesan.d.sender;
-
                                         var content = pesan.d.text.body;
 
                                         Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | Text: {content}");
 
                                         await RabbitContact(pesan, account, "", "", true);
 
-                                        from = null;
                                         content = null;
                                     }
                                     else if (pesanTipe == "PRODUCT")
@@ -620,19 +595,14 @@ namespace RalneMex
 
                                                 if (info != null)
                                                 {
-                                                    Produk produk2 = new Produk();
-                                                    produk2.Id = product_id;
-                                                    produk2.Name = info?.Data?.Name;
-                                                    produk2.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;
-                                                    produk2.Url = info?.Data?.Url;
-                                                    produk2.Price = Convert.ToString(info?.Data?.Price?.Offered);
-                                                    produk2.Stock = info?.Data?.Stock.ToString();
-                                                    produk2.Notes = info?.Data?.UniqueSellingPoint;
-
-                                                    produk = produk2;
+                                                    produk.Id = product_id;
+                                                    produk.Name = info?.Data?.Name;
+                                                    produk.Image = info?.Data?.Images.Length > 0 ? info.Data.Images[0].Full : null;
+                                                    produk.Url = info?.Data?.Url;
+                                                    produk.Price = Convert.ToString(info?.Data?.Price?.Offered);
+                                                    produk.Stock = info?.Data?.Stock.ToString();
+                                                    produk.Notes = info?.Data?.UniqueSellingPoint;
                                                 }
-
-                                                var from = pesan.d.sender;
 
                                                 Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | Product: {info?.Data?.Name}");
 
@@ -642,7 +612,6 @@ namespace RalneMex
                                                 product_id = null;
                                                 sku_id = null;
                                                 info = null;
-                                                from = null;
                                             }
                                         }
 
@@ -655,26 +624,20 @@ namespace RalneMex
                                     {
                                         step = 12;
 
-                                        var from = pesan.d.sender;
                                         var sticker = pesan.d.stickerPath;
 
                                         Serilog.Log.Information($"From: {rcvr_id} | To: {getSellerAccountName()} | StickerPath: {sticker}");
 
                                         await RabbitContact(pesan, account, "", "", true);
 
-                                        from = null;
                                         sticker = null;
                                     }
                                     else if (pesanTipe == "ORDER")
                                     {
-                                        var from = pesan.d.sender;
-
                                         var orders = new Dictionary<string, string>();
                                         orders["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                         var values = orders.Values.ToArray();
-
-                                        Dictionary<string, object> kirimJson = new Dictionary<string, object>();
 
                                         foreach (var item in values)
                                         {
@@ -738,10 +701,8 @@ namespace RalneMex
                                             items = null;
                                         }
 
-                                        from = null;
                                         orders = null;
                                         values = null;
-                                        kirimJson = null;
                                     }
                                 }
                             }
@@ -793,7 +754,6 @@ namespace RalneMex
                                     {
                                         step = 15;
 
-                                        var from = pesan.d.sender;
                                         var body = pesan.d.text.body;
 
                                         Serilog.Log.Information($"From: {getSellerAccountName()} | To: {rcvr_id} | Reply From Text With Text: {body}");
@@ -811,7 +771,6 @@ namespace RalneMex
                                             await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
                                         }
 
-                                        from = null;
                                         body = null;
                                         listChat = null;
                                     }
@@ -819,7 +778,6 @@ namespace RalneMex
                                     {
                                         step = 16;
 
-                                        var from = pesan.d.sender;
                                         var content = pesan.d.base64;
 
                                         Serilog.Log.Information($"From: {getSellerAccountName()} | To: {rcvr_id} | Reply From Text With Image: {content}");
@@ -837,7 +795,6 @@ namespace RalneMex
                                             await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
                                         }
 
-                                        from = null;
                                         content = null;
                                         listChat = null;
                                     }
@@ -863,8 +820,6 @@ namespace RalneMex
                                                 var json_Product = item.Split("||");
                                                 var product_id = json_Product[0];
                                                 var sku_id = json_Product[1];
-
-                                                var from = pesan.d.sender;
 
                                                 produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
@@ -936,7 +891,6 @@ namespace RalneMex
                                                 json_Product = null;
                                                 product_id = null;
                                                 sku_id = null;
-                                                from = null;
                                                 info = null;
                                                 listChat = null;
                                             }
@@ -954,26 +908,20 @@ namespace RalneMex
                                         // remove a ListPsnRbt entry.
                                         step = 12;
 
-                                        var from = pesan.d.sender;
                                         var sticker = pesan.d.stickerPath;
 
                                         Serilog.Log.Information($"From: {getSellerAccountName()} | To: {rcvr_id} | StickerPath: {sticker}");
 
                                         await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
 
-                                        from = null;
                                         sticker = null;
                                     }
                                     else if (pesanTipe == "ORDER")
                                     {
-                                        var from = pesan.d.sender;
-
                                         var orders = new Dictionary<string, string>();
                                         orders["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                         var values = orders.Values.ToArray();
-
-                                        Dictionary<string, object> kirimJson = new Dictionary<string, object>();
 
                                         foreach (var item in values)
                                         {
@@ -1074,10 +1022,8 @@ namespace RalneMex
                                             items = null;
                                         }
 
-                                        from = null;
                                         orders = null;
                                         values = null;
-                                        kirimJson = null;
                                     }
                                 }
                             }
@@ -1088,8 +1034,6 @@ namespace RalneMex
                                     if (pesanTipe == "TEXT")
                                     {
                                         step = 18;
-
-                                        var from = pesan.d.sender;
 
                                         var content = pesan.d.text.body;
 
@@ -1111,7 +1055,6 @@ namespace RalneMex
                                             await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
                                         }
 
-                                        from = null;
                                         content = null;
                                         listChat = null;
                                     }
@@ -1137,8 +1080,6 @@ namespace RalneMex
                                                 var json_Product = item.Split("||");
                                                 var product_id = json_Product[0];
                                                 var sku_id = json_Product[1];
-
-                                                var from = pesan.d.sender;
 
                                                 produk = new Produk();
                                                 ProductInfo info = await GetProductInfo(product_id, sku_id);
@@ -1200,7 +1141,6 @@ namespace RalneMex
                                                 json_Product = null;
                                                 product_id = null;
                                                 sku_id = null;
-                                                from = null;
                                                 info = null;
                                                 listChat = null;
                                             }
@@ -1215,7 +1155,6 @@ namespace RalneMex
                                     {
                                         step = 20;
 
-                                        var from = pesan.d.sender;
                                         var sticker = pesan.d.stickerPath;
 
                                         Serilog.Log.Information($"From: {getSellerAccountName()} | To: {rcvr_id} | StickerPath: {sticker}");
@@ -1233,20 +1172,15 @@ namespace RalneMex
                                             await RabbitAccount(pesan, account, "", "0", 0, false, "", true);
                                         }
 
-                                        from = null;
                                         sticker = null;
                                         listChat = null;
                                     }
                                     else if (pesanTipe == "ORDER")
                                     {
-                                        var from = pesan.d.sender;
-
                                         var orders = new Dictionary<string, string>();
                                         orders["0"] = pesan?.d?.orders?.Nol?.orderId;
 
                                         var values = orders.Values.ToArray();
-
-                                        Dictionary<string, object> kirimJson = new Dictionary<string, object>();
 
                                         foreach (var item in values)
                                         {
@@ -1341,10 +1275,8 @@ namespace RalneMex
                                             items = null;
                                         }
 
-                                        from = null;
                                         orders = null;
                                         values = null;
-                                        kirimJson = null;
                                     }
                                 }
                             }

@@ -3,8 +3,7 @@ using Xunit;
 namespace RalneMex.Tests
 {
     /// <summary>
-    /// The account's bot answering customers, and its settings changed while running (jobs 7
-    /// and 8).
+    /// The account's bot answering customers, and its settings changed while running.
     /// </summary>
     public class BotTests
     {

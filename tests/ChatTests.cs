@@ -4,7 +4,7 @@ using Xunit;
 namespace RalneMex.Tests
 {
     /// <summary>
-    /// Start, and the chat's messages reaching the CRM (jobs 1 to 3).
+    /// Start, and the chat's messages reaching the CRM.
     /// </summary>
     public class ChatTests
     {

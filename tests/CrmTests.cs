@@ -5,7 +5,7 @@ using Xunit;
 namespace RalneMex.Tests
 {
     /// <summary>
-    /// Messages that the CRM queues for a customer (jobs 4 to 6).
+    /// Messages that the CRM queues for a customer.
     /// </summary>
     public class CrmTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 namespace RalneMex.Tests
 {
     /// <summary>
-    /// A connection error while connected (job 11). No event of the stand-in gives one, so the
+    /// A connection error while connected. No event of the stand-in gives one, so the
     /// agent's own Start runs here, connected as far as it knows, against a host that refuses
     /// the connection, and the host is put right while it reconnects.
     /// </summary>

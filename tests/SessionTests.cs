@@ -3,8 +3,7 @@ using Xunit;
 namespace RalneMex.Tests
 {
     /// <summary>
-    /// The end of a session: a revoked or unknown token, and the server closing the socket (jobs
-    /// 9 and 10).
+    /// The end of a session: a revoked or unknown token, and the server closing the socket.
     /// </summary>
     public class SessionTests
     {

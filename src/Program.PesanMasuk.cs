@@ -390,7 +390,7 @@ namespace RalneMex
 
                                         var values = products.Values.ToArray();
 
-                                        Produk produk = new Produk();
+                                        Produk produk;
 
                                         if (values.Length > 0)
                                         {
@@ -578,7 +578,7 @@ namespace RalneMex
 
                                         var values = products.Values.ToArray();
 
-                                        Produk produk = new Produk();
+                                        Produk produk;
 
                                         if (values.Length > 0)
                                         {
@@ -809,7 +809,7 @@ namespace RalneMex
 
                                         var values = products.Values.ToArray();
 
-                                        Produk produk = new Produk();
+                                        Produk produk;
 
                                         if (values.Length > 0)
                                         {
@@ -1069,7 +1069,7 @@ namespace RalneMex
 
                                         var values = products.Values.ToArray();
 
-                                        Produk produk = new Produk();
+                                        Produk produk;
 
                                         if (values.Length > 0)
                                         {
